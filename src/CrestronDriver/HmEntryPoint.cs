@@ -2,6 +2,8 @@ using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 
+[assembly: DriverAssemblyEntryPoint(typeof(EvvoNia.HomeManager.CrestronDriver.HmEntryPoint))]
+
 namespace EvvoNia.HomeManager.CrestronDriver
 {
     /// <summary>

@@ -125,7 +125,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             _last = s;
             _hasStatus = true;
 
-            if (s.Event == LockEvent.Closed || s.Event == LockEvent.Unlocked)
+            if (s.Event == LockEvent.Locked || s.Event == LockEvent.Unlocked)
             {
                 // Os demais eventos (alarme, senha errada) não mudam o estado físico.
                 bool locked = s.Event == LockEvent.Locked;
@@ -173,7 +173,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             LastAction = _last == null ? S.Unknown : LockStatus.Text(_last, S.IsPortuguese);
             if (_last == null)
                 TileStatus = S.Unknown;
-            else if (_last.Event == LockEvent.Closed || _last.Event == LockEvent.Unlocked)
+            else if (_last.Event == LockEvent.Locked || _last.Event == LockEvent.Unlocked)
                 TileStatus = _isLocked ? Platform.Strings.Label("lblLocked") : (S.IsPortuguese ? "Aberta" : "Unlocked");
             else
                 TileStatus = LockStatus.Text(_last, S.IsPortuguese);
