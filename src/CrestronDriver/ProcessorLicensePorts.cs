@@ -16,7 +16,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             InstanceId = instanceId ?? string.Empty;
             Mac = NetworkInterface.GetAllNetworkInterfaces()
                 .Select(n => n.GetPhysicalAddress().ToString())
-                .FirstOrDefault(m => m.Length > 0) ?? string.Empty;
+                .FirstOrDefault(m => m.Any(c => c != '0')) ?? string.Empty;
         }
 
         public string Mac { get; }
