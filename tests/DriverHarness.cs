@@ -113,12 +113,12 @@ namespace EvvoNia.HomeManager.Tests
             return Controller.ApplyConfiguration(values);
         }
 
-        /// <summary>Configures the driver against the stand-in with a licence that says OK, and waits for the device list.</summary>
+        /// <summary>Configures the driver against the stand-in with a licence that says OK, and waits for the devices and their statuses.</summary>
         public static DriverHarness Connected(SmartCenterServer hub, TestLicenseServer license, params string[] more)
         {
             var driver = new DriverHarness();
             driver.Configure(new[] { "host=127.0.0.1", "port=" + hub.Port, "licenseServer=" + license.Url }.Concat(more).ToArray());
-            driver.WaitFor(() => driver.Value("hm14", "deviceLabel") != null && driver.Value("hm13", "btn1Status") != null);
+            driver.WaitFor(() => !string.IsNullOrEmpty(driver.Value("hm13", "btn1Status")));
             return driver;
         }
 
