@@ -183,8 +183,8 @@ namespace EvvoNia.HomeManager.CrestronDriver
             ReadyIndicatorIsReady = true;
             List<HmDevice> saved = _deviceStore.Load();
             Controller.Load(saved);
+            // Started is already set, so each restored entity starts as it is created.
             foreach (HmDevice device in saved) OnDeviceChanged(device);
-            foreach (HmChildEntity entity in Entities()) entity.Start();
             _license.Start();
         }
 
