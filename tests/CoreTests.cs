@@ -187,6 +187,7 @@ namespace EvvoNia.HomeManager.Tests
         [InlineData("1Closed", true, 1, KeyAction.Press)]
         [InlineData("2press", true, 2, KeyAction.Press)]
         [InlineData("3Opened", true, 3, KeyAction.Release)]
+        [InlineData("2Released", true, 2, KeyAction.Release)]
         [InlineData("4RELEASEx", false, 4, KeyAction.Release)]
         [InlineData("5Click", true, 5, KeyAction.Click)]
         [InlineData("6Hold", true, 6, KeyAction.Hold)]

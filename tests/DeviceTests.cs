@@ -24,6 +24,9 @@ namespace EvvoNia.HomeManager.Tests
             Assert.Contains("hm13: {uxCategory: Other", managed);
             Assert.Equal("true", driver.Value("hm2", "readyIndicator:isReady"));
             Assert.Equal("40", driver.Value("hm2", "level"));
+            // What the entity set before it started is sent when it starts.
+            Assert.Contains("hm2 deviceLabel = Living Dimmer", driver.Notices);
+            Assert.Contains("hm2 hmDeviceInfo = " + driver.Value("hm2", "hmDeviceInfo"), driver.Notices);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace EvvoNia.HomeManager.Tests
@@ -33,8 +35,12 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitValue("hm2", "level", "65");
             Assert.True(Read(log, "#ID=2,VALOR=65"));
             Assert.False(Read(log, "#ID=2,VALOR=45"));
+            // A fade drops the slider level still waiting to go out.
+            driver.Run("hm2", "setLevel", "value=80");
             driver.Run("hm2", "setLevelWithFade", "level=30", "fadeSeconds=1.5");
             driver.WaitFor(() => Read(log, "#ID=2,VALOR=30,TIME=1500"));
+            Thread.Sleep(500);
+            Assert.False(Read(log, "#ID=2,VALOR=80"));
             driver.WaitValue("hm2", "level", "30");
 
             driver.Run("hm3", "setColorHex", "value=#1020F0");
@@ -170,12 +176,17 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitFor(() => Read(log, "#ID=12,VALOR=CLO"));
             driver.WaitValue("hm12", "isLocked", "true");
             driver.WaitFor(() => Count(driver, "hm12 locked = raised") == locked + 1);
+            string closed = driver.Value("hm12", "lastAction");
 
             hub.Broadcast("#ID=12,STATUS=ALM-X-20");
             driver.WaitNotice("hm12 alarm = raised");
             driver.WaitNotice("hm12 batteryLow = raised");
             Assert.Equal("Bateria 20% - bateria baixa", driver.Value("hm12", "batteryLabel"));
             Assert.Equal("true", driver.Value("hm12", "isLocked"));
+            // The alarm changed nothing, so the same locked status again raises no locked.
+            hub.Broadcast("#ID=12,STATUS=CLO-SYS-20");
+            driver.WaitValue("hm12", "lastAction", closed);
+            Assert.Equal(locked + 1, Count(driver, "hm12 locked = raised"));
         }
 
         [Fact]
@@ -193,10 +204,16 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitNotice("hm14 becameInactive = raised");
             driver.WaitValue("hm14", "isActive", "false");
 
+            // The gate reports active during the pulse and stays so after it, until the hub says otherwise.
+            hub.Pulse = TimeSpan.FromSeconds(3);
             driver.Run("hm14", "trigger");
             Assert.Equal("Acionado", driver.Value("hm14", "tileStatus"));
             driver.WaitFor(() => Read(log, "#ID=14,VALOR=X"));
-            driver.WaitValue("hm14", "tileStatus", "Inativo");
+            driver.WaitFor(() => Count(driver, "hm14 becameActive = raised") == 2);
+            driver.WaitValue("hm14", "tileStatus", "Ativo");
+            Assert.Equal("true", driver.Value("hm14", "isActive"));
+            driver.WaitFor(() => Count(driver, "hm14 becameInactive = raised") == 2);
+            Assert.Equal("Inativo", driver.Value("hm14", "tileStatus"));
         }
 
         [Fact]

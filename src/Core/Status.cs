@@ -266,8 +266,8 @@ namespace EvvoNia.HomeManager.Core
     {
         /// <summary>
         /// The number must lead and the word follow with no gap, and anything after the letters is
-        /// ignored. For example, "1Closed" gives button 1, Press. OPENED/RELEASE and CLOSED/PRESS
-        /// are synonyms, matched in any case.
+        /// ignored. For example, "1Closed" gives button 1, Press. OPENED/RELEASE/RELEASED and
+        /// CLOSED/PRESS are synonyms, matched in any case.
         /// </summary>
         public static bool TryParse(string status, out int button, out KeyAction action)
         {
@@ -282,6 +282,7 @@ namespace EvvoNia.HomeManager.Core
             {
                 case "OPENED":
                 case "RELEASE":
+                case "RELEASED":
                     action = KeyAction.Release;
                     return true;
                 case "CLOSED":

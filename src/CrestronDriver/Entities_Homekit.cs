@@ -160,6 +160,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         /// </summary>
         private static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(400);
         private readonly Timer _positionTimer;
+        private readonly object _lock = new object();
         private double _position;
         private double? _pendingPosition;
         private bool _isOpen, _hasStatus;
@@ -198,7 +199,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             value = Core.HmProtocol.RoundShade(value);
             // The target is shown at once. Each call restarts the 400 ms window, so only the last
             // value is sent.
-            _pendingPosition = value;
+            lock (_lock) _pendingPosition = value;
             PublishPosition(value);
             _positionTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
         }
@@ -272,11 +273,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
         }
         private void FlushPosition()
         {
-            // This reads the target once, because the timer thread and command calls both touch
-            // _pendingPosition.
-            var target = _pendingPosition;
+            // This reads and clears the target at once, because the timer thread and command calls
+            // both touch _pendingPosition.
+            double? target;
+            lock (_lock) { target = _pendingPosition; _pendingPosition = null; }
             if (!target.HasValue) return;
-            _pendingPosition = null;
             // The device uses inverted percentages; the entity uses 0 closed and 100 open.
             _hasStatus = true;
             // Example: a target of 70 sends "30".

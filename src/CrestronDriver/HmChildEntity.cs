@@ -178,6 +178,10 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
             string last = Controller?.LastStatus(HmId);
             if (last != null) ApplyStatus(last);
+            // Set skips values that did not change, so what was set while suppressed is sent here.
+            Notify("deviceLabel", DeviceLabel);
+            Notify("hmDeviceInfo", HmDeviceInfo);
+            Notify("tileStatus", TileStatus);
         }
 
         #endregion

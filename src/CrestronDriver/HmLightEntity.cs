@@ -28,6 +28,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         /// </summary>
         static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(300);
         readonly Timer _levelTimer;
+        readonly object _lock = new object();
 
         double _level;
         /// <summary>
@@ -36,7 +37,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         double _lastOnLevel = 100;   // volta neste nível ao ligar (comportamento físico do dimmer)
         /// <summary>
         /// While this has a value, incoming status does not overwrite the optimistic level.
-        /// SendLevel and FlushLevel clear it.
+        /// SendLevel, SetLevelWithFade and FlushLevel clear it.
         /// </summary>
         double? _pendingLevel;
         bool _isOn;
@@ -109,7 +110,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
             // Otimista na UI + debounce no fio. O status que o processador
             // devolve depois do envio é a verdade.
-            _pendingLevel = value;
+            lock (_lock) _pendingLevel = value;
             PublishLevel(value);
             // An infinite period makes this a one-shot that fires once after the last call.
             _levelTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
@@ -189,6 +190,9 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 if (level > 0) TurnOn(); else TurnOff();
                 return;
             }
+            // A fade supersedes a pending slider level, as a direct send does.
+            _pendingLevel = null;
+            _levelTimer.Change(Timeout.Infinite, Timeout.Infinite);
             // RGB lights ignore fadeSeconds and resend the current colour at the new level.
             if (_isRgb) { SendRgb(level, _r, _g, _b, _color); return; }
 
@@ -385,10 +389,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
         void FlushLevel()
         {
-            // Reading and clearing the pending value means a second firing sends nothing.
-            double? level = _pendingLevel;
+            // Reading and clearing the pending value at once means a second firing sends nothing
+            // and a level set meanwhile is not lost.
+            double? level;
+            lock (_lock) { level = _pendingLevel; _pendingLevel = null; }
             if (!level.HasValue) return;
-            _pendingLevel = null;
 
             if (_isRgb) { SendRgb(level.Value, _r, _g, _b, _color); return; }
 

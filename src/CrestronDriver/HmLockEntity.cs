@@ -29,6 +29,8 @@ namespace EvvoNia.HomeManager.CrestronDriver
         readonly ManuallyRaisedEventInstance _batteryEvent;
 
         LockStatus _last;
+        /// <summary>The last locked or unlocked status; alarms and other events leave it.</summary>
+        LockStatus _lastState;
         bool _isLocked;
         /// <summary>
         /// False until the first well-formed status. Toggle and the tile treat the unknown state as
@@ -119,9 +121,10 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 return;
             }
 
-            // The previous status is kept only to detect transitions, so repeated identical
-            // statuses do not raise locked or unlocked again.
-            var prev = _last;
+            // The previous locked or unlocked status is kept only to detect transitions, so
+            // repeated identical statuses do not raise locked or unlocked again, an alarm between
+            // them included.
+            var prev = _lastState;
             _last = s;
             _hasStatus = true;
 
@@ -129,6 +132,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             {
                 // Os demais eventos (alarme, senha errada) não mudam o estado físico.
                 bool locked = s.Event == LockEvent.Locked;
+                _lastState = s;
                 // The first status since start counts as a change and raises an event.
                 bool changed = prev == null || prev.Event != s.Event;
 

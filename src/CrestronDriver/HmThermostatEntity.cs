@@ -25,6 +25,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     /// </summary>
     private static readonly TimeSpan SetpointDebounce = TimeSpan.FromMilliseconds(900);
     private readonly Timer _setpointTimer;
+    private readonly object _lock = new object();
     private readonly ManuallyRaisedEventInstance _onEvent, _offEvent;
 
     /// <summary>
@@ -347,7 +348,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
       // Clamp, then round with Math.Round's default to-even rule. On a floor unit 41.3 becomes 40,
       // 22.5 becomes 22 and 23.5 becomes 24.
       value = Math.Round(Math.Max(Min, Math.Min(Max, value)));
-      _pendingSetpoint = value;
+      lock (_lock) _pendingSetpoint = value;
       PublishAll();
       _setpointTimer.Change(SetpointDebounce, Timeout.InfiniteTimeSpan);
     }
@@ -370,11 +371,12 @@ namespace EvvoNia.HomeManager.CrestronDriver
     }
 
     /// <summary>
-    /// Runs on a timer thread once the debounce elapses.
+    /// Runs on a timer thread once the debounce elapses. The lock keeps a setpoint queued meanwhile
+    /// from being cleared unsent.
     /// </summary>
     private void FlushSetpoint()
     {
-      if (_pendingSetpoint != null) SendSetpoint(_pendingSetpoint.Value);
+      lock (_lock) { if (_pendingSetpoint != null) SendSetpoint(_pendingSetpoint.Value); }
     }
 
     private bool UpdateDefinitions()

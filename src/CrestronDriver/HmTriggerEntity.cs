@@ -16,9 +16,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
     /// </summary>
     private static readonly TimeSpan PulseDisplay = TimeSpan.FromSeconds(1);
     private readonly Timer _pulseTimer;
+    private readonly object _lock = new object();
     private readonly ManuallyRaisedEventInstance _activeEvent, _inactiveEvent;
 
-    private bool _isActive, _pulsing;
+    private bool _isActive, _pulsing, _hubActive;
+    private int _pulseEnd;
     private string _tileIcon = "icGateClosed";
 
     public HmTriggerEntity(string controllerId, HmDevice device,
@@ -57,22 +59,31 @@ namespace EvvoNia.HomeManager.CrestronDriver
       // A blocked or failed send shows no pulse.
       if (Blocked()) return;
       if (!Send("X")) return;
-      _pulsing = true;
-      IsActive = true;
-      UpdateTile();
-      // Triggering again during a pulse restarts the full second.
-      _pulseTimer.Change(PulseDisplay, Timeout.InfiniteTimeSpan);
+      lock (_lock)
+      {
+        _pulsing = true;
+        _pulseEnd = Environment.TickCount + (int)PulseDisplay.TotalMilliseconds;
+        IsActive = true;
+        UpdateTile();
+        // Triggering again during a pulse restarts the full second.
+        _pulseTimer.Change(PulseDisplay, Timeout.InfiniteTimeSpan);
+      }
     }
 
     /// <summary>
-    /// Events are raised only when the hub state changes. A local pulse raises none.
+    /// Events are raised only when the hub state changes, during a local pulse too. The pulse
+    /// itself raises none.
     /// </summary>
     protected override void ApplyStatus(string status)
     {
       bool active = HmProtocol.IsOn(status);
-      if (active == _isActive) return;
-      IsActive = active;
-      UpdateTile();
+      lock (_lock)
+      {
+        if (active == _hubActive) return;
+        _hubActive = active;
+        IsActive = active;
+        UpdateTile();
+      }
       RaiseEvent(active ? _activeEvent : _inactiveEvent);
     }
 
@@ -90,11 +101,16 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
     private void EndPulse()
     {
-      // A timer firing after the pulse has already ended does nothing.
-      if (!_pulsing) return;
-      _pulsing = false;
-      IsActive = false;
-      UpdateTile();
+      lock (_lock)
+      {
+        // A timer firing after the pulse has already ended does nothing, nor does one that fired
+        // just as a new trigger restarted the pulse: the restarted timer ends that one.
+        if (!_pulsing || _pulseEnd - Environment.TickCount > PulseDisplay.TotalMilliseconds / 2) return;
+        _pulsing = false;
+        // The hub's own state shows once the pulse ends.
+        IsActive = _hubActive;
+        UpdateTile();
+      }
     }
 
     private void UpdateTile()

@@ -78,6 +78,9 @@ namespace SmartCenter
 
         public int Port { get; private set; }
 
+        /// <summary>How long a trigger or scene reports ON after its "X" before it reports OFF.</summary>
+        public TimeSpan Pulse { get; set; } = TimeSpan.FromSeconds(1);
+
         /// <summary>Port 0 takes a free port; Port tells which.</summary>
         public void Start(int port)
         {
@@ -251,7 +254,7 @@ namespace SmartCenter
 
         private async Task EndPulseAsync(Device d)
         {
-            await Task.Delay(1000).ConfigureAwait(false);
+            await Task.Delay(Pulse).ConfigureAwait(false);
             string status;
             lock (_devices) { d.Status = "OFF"; status = d.StatusLine(); }
             Broadcast(status);
