@@ -117,6 +117,9 @@ namespace EvvoNia.HomeManager.Tests
         public static DriverHarness Connected(SmartCenterServer hub, TestLicenseServer license, params string[] more)
         {
             var driver = new DriverHarness();
+            // The licence answers before the host is set, so its restart cannot re-read the hub mid-test.
+            driver.Configure(new[] { "licenseServer=" + license.Url }.Concat(more).ToArray());
+            driver.WaitValue("root", "license", "Ok");
             driver.Configure(new[] { "host=127.0.0.1", "port=" + hub.Port, "licenseServer=" + license.Url }.Concat(more).ToArray());
             driver.WaitFor(() => !string.IsNullOrEmpty(driver.Value("hm13", "btn1Status")));
             return driver;
