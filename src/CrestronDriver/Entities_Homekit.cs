@@ -48,7 +48,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         }
 
         // Read-only sensor surface: value, active state, formatted reading, icon.
-        [EntityProperty(Id = "value", FriendlyName = "Value", Type = DriverEntityValueType.Number)]
+        [EntityProperty(Id = "value", FriendlyName = "Value", Type = DriverEntityValueType.Double)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public double Value { get { return _value; } private set { Set("value", value, ref _value); } }
         [EntityProperty(Id = "isActive", FriendlyName = "Active", Type = DriverEntityValueType.Boolean)]
@@ -191,7 +191,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
         [EntityCommand(Id = "setPosition", FriendlyName = "Set Position")]
         [EntityCommandMetadata(Programmable = true)]
-        public void SetPosition([EntityParameter(Id = "value", Type = DriverEntityValueType.Number)] double value)
+        public void SetPosition([EntityParameter(Id = "value", Type = DriverEntityValueType.Double)] double value)
         {
             // When blocked, the current values are re-notified so the UI drops the requested
             // position.

@@ -74,21 +74,21 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
         protected bool DeviceOffline => _deviceOffline;
 
-        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Flag)]
+        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Boolean)]
         public bool OnlineIndicatorIsOnline { get => _isOnline; private set => Set("onlineIndicator:isOnline", value, ref _isOnline); }
 
-        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Flag)]
+        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Boolean)]
         public bool ReadyIndicatorIsReady { get => _isReady; private set => Set("readyIndicator:isReady", value, ref _isReady); }
 
-        [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label", Type = DriverEntityValueType.Text)]
+        [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string DeviceLabel { get => _deviceLabel; protected set => Set("deviceLabel", value, ref _deviceLabel); }
 
-        [EntityProperty(Id = "tileStatus", Type = DriverEntityValueType.Text)]
+        [EntityProperty(Id = "tileStatus", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string TileStatus { get => _tileStatus; protected set => Set("tileStatus", value, ref _tileStatus); }
 
-        [EntityProperty(Id = "hmDeviceInfo", FriendlyName = "Home Manager Device", Type = DriverEntityValueType.Text)]
+        [EntityProperty(Id = "hmDeviceInfo", FriendlyName = "Home Manager Device", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string HmDeviceInfo { get => _deviceInfo; private set => Set("hmDeviceInfo", value, ref _deviceInfo); }
 

@@ -63,19 +63,19 @@ namespace EvvoNia.HomeManager.CrestronDriver
             ApplyDevice(device);
         }
 
-        [EntityProperty(Id = "isOn", FriendlyName = "On", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "isOn", FriendlyName = "On", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsOn { get { return _isOn; } private set { Set("isOn", value, ref _isOn); } }
 
-        [EntityProperty(Id = "isDimmable", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "isDimmable", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsDimmable { get { return _isDimmable; } private set { Set("isDimmable", value, ref _isDimmable); } }
 
-        [EntityProperty(Id = "isRelay", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "isRelay", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsRelay { get { return _isRelay; } private set { Set("isRelay", value, ref _isRelay); } }
 
-        [EntityProperty(Id = "isRgb", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "isRgb", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsRgb { get { return _isRgb; } private set { Set("isRgb", value, ref _isRgb); } }
 
@@ -87,12 +87,12 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public string Color { get { return _color; } }
 
         [EntityCommand(Id = "setIsOn", FriendlyName = "Set On")]
-        public void SetIsOn([EntityParameter(Id = "value", Type = DriverEntityValueType.Bool)] bool value)
+        public void SetIsOn([EntityParameter(Id = "value", Type = DriverEntityValueType.Boolean)] bool value)
         { if (value) TurnOn(); else TurnOff(); }
 
         [EntityCommand(Id = "setLevel", FriendlyName = "Set Level")]
         [EntityCommandMetadata(Programmable = true)]
-        public void SetLevel([EntityParameter(Id = "value", Type = DriverEntityValueType.Number)] double value)
+        public void SetLevel([EntityParameter(Id = "value", Type = DriverEntityValueType.Double)] double value)
         {
             // When commands are blocked, the UI is pushed back to the known state instead of
             // keeping the value the user chose.
@@ -178,8 +178,8 @@ namespace EvvoNia.HomeManager.CrestronDriver
         [EntityCommand(Id = "setLevelWithFade", FriendlyName = "Set Level With Fade")]
         [EntityCommandMetadata(Programmable = true)]
         public void SetLevelWithFade(
-            [EntityParameter(Id = "level", Type = DriverEntityValueType.Number)] double level,
-            [EntityParameter(Id = "fadeSeconds", Type = DriverEntityValueType.Number)] double fadeSeconds)
+            [EntityParameter(Id = "level", Type = DriverEntityValueType.Double)] double level,
+            [EntityParameter(Id = "fadeSeconds", Type = DriverEntityValueType.Double)] double fadeSeconds)
         {
             if (Blocked()) { Resync(); return; }
 

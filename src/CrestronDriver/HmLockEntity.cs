@@ -58,7 +58,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             ApplyDevice(device);
         }
 
-        [EntityProperty(Id = "isLocked", FriendlyName = "Locked", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "isLocked", FriendlyName = "Locked", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsLocked { get { return _isLocked; } private set { Set("isLocked", value, ref _isLocked); } }
 
@@ -70,7 +70,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string BatteryLabel { get { return _batteryLabel; } private set { Set("batteryLabel", value, ref _batteryLabel); } }
 
-        [EntityProperty(Id = "batteryLevel", FriendlyName = "Battery Level", Type = DriverEntityValueType.Number)]
+        [EntityProperty(Id = "batteryLevel", FriendlyName = "Battery Level", Type = DriverEntityValueType.Double)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public double BatteryLevel { get { return _battery; } private set { Set("batteryLevel", value, ref _battery); } }
 
@@ -79,7 +79,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public string TileIcon { get { return _tileIcon; } private set { Set("tileIcon", value, ref _tileIcon); } }
 
         [EntityCommand(Id = "setIsLocked", FriendlyName = "Set Locked")]
-        public void SetIsLocked([EntityParameter(Id = "value", Type = DriverEntityValueType.Bool)] bool value)
+        public void SetIsLocked([EntityParameter(Id = "value", Type = DriverEntityValueType.Boolean)] bool value)
         { if (value) Lock(); else Unlock(); }
 
         [EntityCommand(Id = "lock", FriendlyName = "Lock")]

@@ -60,7 +60,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     private bool IsFloor { get { return Device.Kind == HmKind.Thermostat; } }
 
     [EntityProperty(Id = "isOn", FriendlyName = "Power",
-      Type = DriverEntityValueType.BOOLEAN)]
+      Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool IsOn
     {
@@ -69,7 +69,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     }
 
     [EntityProperty(Id = "currentTemperature", FriendlyName = "Room Temperature",
-      Type = DriverEntityValueType.DOUBLE)]
+      Type = DriverEntityValueType.Double)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public double CurrentTemperature
     {
@@ -79,7 +79,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     }
 
     [EntityProperty(Id = "currentTemperatureLabel", FriendlyName = "Room Temperature Label",
-      Type = DriverEntityValueType.STRING)]
+      Type = DriverEntityValueType.String)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public string CurrentTemperatureLabel
     {
@@ -88,11 +88,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
     }
 
     [EntityProperty(Id = "temperatureUnits", FriendlyName = "Temperature Units",
-      Type = DriverEntityValueType.STRING)]
+      Type = DriverEntityValueType.String)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public string TemperatureUnits { get { return "Celsius"; } }
 
-    [EntityProperty(Id = "thermostatCool", Type = DriverEntityValueType.BOOLEAN)]
+    [EntityProperty(Id = "thermostatCool", Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool ThermostatCool
     {
@@ -100,7 +100,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
       private set { Set("thermostatCool", value, ref _thermostatCool); }
     }
 
-    [EntityProperty(Id = "thermostatHeat", Type = DriverEntityValueType.BOOLEAN)]
+    [EntityProperty(Id = "thermostatHeat", Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool ThermostatHeat
     {
@@ -108,11 +108,11 @@ namespace EvvoNia.HomeManager.CrestronDriver
       private set { Set("thermostatHeat", value, ref _thermostatHeat); }
     }
 
-    [EntityProperty(Id = "thermostatAuto", Type = DriverEntityValueType.BOOLEAN)]
+    [EntityProperty(Id = "thermostatAuto", Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool ThermostatAuto { get { return false; } }
 
-    [EntityProperty(Id = "hasSetpoint", Type = DriverEntityValueType.BOOLEAN)]
+    [EntityProperty(Id = "hasSetpoint", Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool HasSetpoint
     {
@@ -120,7 +120,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
       private set { Set("hasSetpoint", value, ref _hasSetpoint); }
     }
 
-    [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.STRING)]
+    [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.String)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public string TileIcon
     {
@@ -153,7 +153,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
     [EntityCommand(Id = "setIsOn", FriendlyName = "Set Power")]
     public void SetIsOn([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.BOOLEAN)] bool value)
+      Type = DriverEntityValueType.Boolean)] bool value)
     {
       if (value) PowerOn(); else PowerOff();
     }
@@ -161,7 +161,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     [EntityCommand(Id = "setHvacMode", FriendlyName = "Set Mode")]
     [EntityCommandMetadata(Programmable = true)]
     public void SetHvacMode([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.STRING)] string value)
+      Type = DriverEntityValueType.String)] string value)
     {
       HvacMode parsed;
       // An unknown or unsupported mode is dropped, and current state is pushed back so the
@@ -175,21 +175,21 @@ namespace EvvoNia.HomeManager.CrestronDriver
     /// </summary>
     [EntityCommand(Id = "setCoolSetpoint", FriendlyName = "Set Cool Setpoint")]
     public void SetCoolSetpoint([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.DOUBLE)] double value)
+      Type = DriverEntityValueType.Double)] double value)
     {
       QueueSetpoint(value);
     }
 
     [EntityCommand(Id = "setHeatSetpoint", FriendlyName = "Set Heat Setpoint")]
     public void SetHeatSetpoint([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.DOUBLE)] double value)
+      Type = DriverEntityValueType.Double)] double value)
     {
       QueueSetpoint(value);
     }
 
     [EntityCommand(Id = "setAutoSetpoint", FriendlyName = "Set Auto Setpoint")]
     public void SetAutoSetpoint([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.DOUBLE)] double value)
+      Type = DriverEntityValueType.Double)] double value)
     {
       QueueSetpoint(value);
     }
@@ -212,7 +212,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     [EntityCommand(Id = "setSetpoint", FriendlyName = "Set Setpoint")]
     [EntityCommandMetadata(Programmable = true)]
     public void SetSetpoint([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.DOUBLE)] double value)
+      Type = DriverEntityValueType.Double)] double value)
     { SendSetpoint(value); }
 
     /// <summary>
@@ -230,7 +230,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     [EntityCommand(Id = "sendCommand", FriendlyName = "Send Command")]
     [EntityCommandMetadata(Programmable = true)]
     public void SendCommand([EntityParameter(Id = "value",
-      Type = DriverEntityValueType.STRING)] string value)
+      Type = DriverEntityValueType.String)] string value)
     {
       // Blank commands and blocked sends are ignored without resyncing.
       if (string.IsNullOrWhiteSpace(value) || Blocked()) return;

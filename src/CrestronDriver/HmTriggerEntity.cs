@@ -36,7 +36,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
     }
 
     [EntityProperty(Id = "isActive", FriendlyName = "Active",
-      Type = DriverEntityValueType.BOOLEAN)]
+      Type = DriverEntityValueType.Boolean)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public bool IsActive
     {
@@ -44,7 +44,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
       private set { Set("isActive", value, ref _isActive); }
     }
 
-    [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.STRING)]
+    [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.String)]
     [EntityPropertyMetadata(ExtensionUiProperty = true)]
     public string TileIcon
     {

@@ -59,7 +59,7 @@ namespace Crestron.DeviceDrivers.SDK
             DriverEntityValue value;
             if (token == null || token.Type == JTokenType.Null) return;
             if (!DataTypes.TryCoerce(ToValue(token), Type, out value))
-                throw new InvalidOperationException("Configuration item '" + Id + "': default expects " + DataTypes.Name(Type) + ".");
+                throw new InvalidOperationException("Configuration item '" + Id + "': default expects " + Type + ".");
             Default = value;
         }
 
@@ -147,7 +147,7 @@ namespace Crestron.DeviceDrivers.SDK
                     else if (entry.Value == null)
                         merged[entry.Key] = item.Default;
                     else if (!DataTypes.TryCoerce(entry.Value.Value, item.Type, out value))
-                        errors[entry.Key] = "expects " + DataTypes.Name(item.Type);
+                        errors[entry.Key] = "expects " + item.Type;
                     else if (item.Values.Count > 0 && !item.Values.Contains(value.ToString()))
                         errors[entry.Key] = "must be one of " + string.Join(", ", item.Values);
                     else

@@ -6,13 +6,10 @@ using System.Linq;
 
 namespace Crestron.DeviceDrivers.EntityModel.Data
 {
-    /// <summary>Kinds of value. The aliases are the other names the driver uses for the same kind.</summary>
+    /// <summary>Kinds of value.</summary>
     public enum DriverEntityValueType
     {
-        None, Boolean, Long, Double, String, Object, DeviceDictionary,
-        Bool = Boolean, BOOLEAN = Boolean, Flag = Boolean,
-        Number = Double, DOUBLE = Double,
-        STRING = String, Text = String
+        None, Boolean, Long, Double, String, Object, DeviceDictionary
     }
 
     /// <summary>
@@ -54,7 +51,7 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
                 default: value = null; break;
             }
             if (value == null)
-                throw new InvalidCastException("A " + DataTypes.Name(ValueType) + " value is not a " + typeof(T).Name + ".");
+                throw new InvalidCastException("A " + ValueType + " value is not a " + typeof(T).Name + ".");
             return (T)value;
         }
 

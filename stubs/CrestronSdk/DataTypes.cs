@@ -16,11 +16,6 @@ namespace Crestron.DeviceDrivers.EntityModel
         public static string CamelCase(string name) =>
             string.IsNullOrEmpty(name) ? name : char.ToLowerInvariant(name[0]) + name.Substring(1);
 
-        static readonly string[] Names = { "None", "Boolean", "Long", "Double", "String", "Object", "DeviceDictionary" };
-
-        /// <summary>The canonical name (the aliases share values, so Enum.ToString may pick any of them).</summary>
-        public static string Name(DriverEntityValueType type) => Names[(int)type];
-
         /// <summary>The kind a CLR type is sent as.</summary>
         public static DriverEntityValueType Infer(Type type)
         {
