@@ -32,7 +32,7 @@ namespace EvvoNia.HomeManager.Core
         private Session _session;
         private HmState _state;
         private string _host = string.Empty;
-        private int _port = 18080;
+        private int _port = HmProtocol.DefaultPort;
         private bool _disposed;
         private Discovery _discovery;
 
@@ -69,7 +69,7 @@ namespace EvvoNia.HomeManager.Core
         {
             // While no version has been read, Version is null and commands are not blocked. The
             // value is kept across reconnects because only HandleVersion sets it.
-            get { return Version.HasValue && Version.Value < 72; }
+            get { return Version.HasValue && Version.Value < HmProtocol.MinVersion; }
         }
 
         public bool IsDiscovering { get { lock (_lock) return _discovery != null; } }
@@ -281,9 +281,9 @@ namespace EvvoNia.HomeManager.Core
         {
             // Without a licence nothing is requested on connect, not even the version.
             if (!Allowed()) return;
-            Enqueue("#VERSION");
-            Enqueue("#ID=ALL,VALOR=LIST");
-            Enqueue("#ID=ALL,VALOR=?");
+            Enqueue(HmProtocol.Version);
+            Enqueue(HmProtocol.ListDevices);
+            Enqueue(HmProtocol.StatusAll);
         }
 
         private bool Enqueue(string command)
@@ -335,7 +335,7 @@ namespace EvvoNia.HomeManager.Core
 
         public bool RequestAllStatus()
         {
-            return Allowed() && Enqueue("#ID=ALL,VALOR=?");
+            return Allowed() && Enqueue(HmProtocol.StatusAll);
         }
 
         /// <summary>Lê a lista de IDs. Com poda, os IDs que responderem a esta leitura são informados ao final.</summary>
@@ -359,7 +359,7 @@ namespace EvvoNia.HomeManager.Core
                 RaiseState();
             }
             // If the first enqueue fails, the second is not attempted.
-            return Enqueue("#ID=ALL,VALOR=LIST") && Enqueue("#ID=ALL,VALOR=?");
+            return Enqueue(HmProtocol.ListDevices) && Enqueue(HmProtocol.StatusAll);
         }
 
         #endregion
@@ -704,7 +704,7 @@ namespace EvvoNia.HomeManager.Core
                             Close("no answer");
                             return _closed.Task.Result;
                         }
-                        Enqueue(HmProtocol.Frame("#ALV"));
+                        Enqueue(HmProtocol.Frame(HmProtocol.KeepAlive));
                     }
                 }
             }
