@@ -37,7 +37,7 @@ namespace EvvoNia.HomeManager.Core
         /// Case-sensitive search anywhere in the raw line, so "ERROR" inside a device name also
         /// counts.
         /// </summary>
-        public bool IsError => Raw.IndexOf("ERROR", System.StringComparison.Ordinal) >= 0;
+        public bool IsError => Raw.IndexOf("ERROR", StringComparison.Ordinal) >= 0;
 
         /// <summary>Value of a field, for instance Field("NAME") of "IDEV,STATUS=4,TYPE=ARZ,NAME=x;".</summary>
         public string Field(string name) => HmProtocol.Field(Data, name);
@@ -114,7 +114,7 @@ namespace EvvoNia.HomeManager.Core
                 return null;
             // Checked before the pattern because ACK lines have no "#ID=" part; any line starting
             // "#ACK" counts.
-            if (line.StartsWith("#ACK", System.StringComparison.Ordinal))
+            if (line.StartsWith("#ACK", StringComparison.Ordinal))
                 return new HmMessage(line, -1, "ACK", string.Empty);
 
             Match m = MessagePattern.Match(line);
@@ -139,7 +139,7 @@ namespace EvvoNia.HomeManager.Core
             string needle = name + "=";
             for (int search = 0; ;)
             {
-                int index = data.IndexOf(needle, search, System.StringComparison.Ordinal);
+                int index = data.IndexOf(needle, search, StringComparison.Ordinal);
                 if (index < 0)
                     return null;
                 // A hit must start the data or follow a comma, so looking up NAME skips

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace EvvoNia.HomeManager.Core
@@ -102,7 +104,7 @@ namespace EvvoNia.HomeManager.Core
         /// earlier of equally near entries, so order matters, and All[0] is Nearest's starting
         /// value.
         /// </summary>
-        public static readonly System.Collections.Generic.IReadOnlyList<HmColor> All =
+        public static readonly IReadOnlyList<HmColor> All =
             new[]
             {
                 new HmColor("w", "Branco",        "White",      255, 255, 255),
@@ -125,8 +127,7 @@ namespace EvvoNia.HomeManager.Core
         /// </summary>
         public static bool TryGet(string key, out HmColor color)
         {
-            System.Collections.Generic.IEnumerable<HmColor> all = All;
-            color = System.Linq.Enumerable.FirstOrDefault(all, c => c.Key == key);
+            color = All.FirstOrDefault(c => c.Key == key);
             return color != null;
         }
 
@@ -179,12 +180,12 @@ namespace EvvoNia.HomeManager.Core
         /// </summary>
         public static LockStatus Parse(string status)
         {
-            Match bat = Regex.Match((status ?? string.Empty).Trim(), @"^([A-Za-z]+)-(.+)-(\d+)$");
-            if (!bat.Success)
+            Match m = Regex.Match((status ?? string.Empty).Trim(), @"^([A-Za-z]+)-(.+)-(\d+)$");
+            if (!m.Success)
                 return null;
 
-            string code = bat.Groups[1].Value.ToUpperInvariant();
-            string info = bat.Groups[2].Value;
+            string code = m.Groups[1].Value.ToUpperInvariant();
+            string info = m.Groups[2].Value;
             // The battery digits go through int.Parse, which throws on a run too large for int.
             var result = new LockStatus
             {
@@ -192,7 +193,7 @@ namespace EvvoNia.HomeManager.Core
                       : code == "OPN" ? LockEvent.Unlocked
                       : code == "INV" ? LockEvent.Invalid
                       : LockEvent.Alarm,
-                Battery = int.Parse(bat.Groups[3].Value, CultureInfo.InvariantCulture)
+                Battery = int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)
             };
             // The object is built before this check, but an unknown code returns null, so Alarm is
             // only ever produced by "ALM".

@@ -23,7 +23,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         {
             // The timer starts disarmed and only motion sensors ever arm it. The callback reads
             // _timeoutEvent when it fires, so assigning that field after this line is fine.
-            _noMotionTimer = new Timer(delegate(object _) { RaiseEvent(_timeoutEvent); }, null, -1, -1);
+            _noMotionTimer = new Timer(delegate(object _) { RaiseEvent(_timeoutEvent); }, null, Timeout.Infinite, Timeout.Infinite);
             switch (device.Kind)
             {
                 case Core.HmKind.Motion:
@@ -121,7 +121,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             {
                 // Motion cancels a pending timeout. Stopping arms a one-shot timeout: with
                 // MotionDelaySeconds = 30, noMotionTimeout fires 30 s later unless motion resumes.
-                if (active) _noMotionTimer.Change(-1, -1);
+                if (active) _noMotionTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 else _noMotionTimer.Change(TimeSpan.FromSeconds(Platform.MotionDelaySeconds), Timeout.InfiniteTimeSpan);
             }
         }
@@ -170,7 +170,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             DriverImplementationResources resources, string dataDir)
             : base(controllerId, "shade", device, platform, resources, dataDir)
         {
-            _positionTimer = new Timer(delegate(object _) { FlushPosition(); }, null, -1, -1);
+            _positionTimer = new Timer(delegate(object _) { FlushPosition(); }, null, Timeout.Infinite, Timeout.Infinite);
             AddProperty(this, "position", DynamicDefinitions.Number("Position", 0, 100, 5, "%",
                 delegate(object e) { return ((HmShadeEntity)e)._position; }));
             ApplyDevice(device);
@@ -218,7 +218,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             // Clearing the target first makes a timer tick that races this stop find nothing to
             // send.
             _pendingPosition = null;
-            _positionTimer.Change(-1, -1);
+            _positionTimer.Change(Timeout.Infinite, Timeout.Infinite);
             Send("STP");
         }
         [EntityCommand(Id = "toggle", FriendlyName = "Toggle")]
@@ -264,7 +264,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         {
             // A pending percentage is cancelled even when the command is then blocked.
             _pendingPosition = null;
-            _positionTimer.Change(-1, -1);
+            _positionTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (Blocked()) { Resync(); return; }
             // The new position is published only when the send succeeds. Otherwise the UI is
             // resynced to the last known state.

@@ -227,7 +227,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
         protected void Set(string id, string value, ref string field)
         {
             value = value ?? string.Empty;
-            if (string.Equals(field, value, System.StringComparison.Ordinal)) return;
+            if (string.Equals(field, value, StringComparison.Ordinal)) return;
             field = value;
             if (!Suppress) NotifyPropertyChanged(id, new DriverEntityValue(value));
         }

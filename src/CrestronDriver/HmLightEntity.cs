@@ -128,7 +128,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
             if (Blocked()) { Resync(); return; }
             // While the light is off, the colour goes out at the last on-level, so picking a
             // colour also turns the light on.
-            SendRgb(_isOn ? (double)_level : _lastOnLevel, color.R, color.G, color.B, color.Key);
+            SendRgb(_isOn ? _level : _lastOnLevel, color.R, color.G, color.B, color.Key);
         }
 
         [EntityCommand(Id = "turnOn", FriendlyName = "On")]
@@ -229,7 +229,7 @@ namespace EvvoNia.HomeManager.CrestronDriver
 
             // O Crestron manda RRGGBB; a cor nomeada mais próxima vai junto
             // (o RGBI só aceita a cor pelo nome).
-            SendRgb(_isOn ? (double)_level : _lastOnLevel, r, g, b, HmColors.Nearest(r, g, b));
+            SendRgb(_isOn ? _level : _lastOnLevel, r, g, b, HmColors.Nearest(r, g, b));
         }
 
         public override void ApplyDevice(HmDevice device)
