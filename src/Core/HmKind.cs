@@ -3,12 +3,11 @@ namespace EvvoNia.HomeManager.Core
     /// <summary>Functional class a Smart Center device belongs to.</summary>
     public enum HmKind
     {
-        /// <summary>Not controlled by this gateway.</summary>
-        Unsupported,
         /// <summary>
-        /// Unsupported, the first member and value 0, is also what KindOf returns for unmapped
-        /// types.
+        /// Not controlled by this gateway. Unsupported, the first member and value 0, is also what
+        /// KindOf returns for unmapped types.
         /// </summary>
+        Unsupported,
         Switch,
         Dimmer,
         Rgb,
