@@ -120,11 +120,10 @@ namespace EvvoNia.HomeManager.CrestronDriver
                 id, definition, new DriverEntityCommandMetadata(true, false),
                 (commandId, instance, args, typeLookup, callback) =>
                 {
-                    string value;
                     DriverEntityValue raw;
                     // Null when args are absent or lack "value". Numbers arrive as invariant text.
                     // The value is not checked against options here.
-                    value = args != null && args.TryGetValue("value", out raw) ? ConfigValues.ReadString(raw) : null;
+                    string value = args != null && args.TryGetValue("value", out raw) ? ConfigValues.ReadString(raw) : null;
                     action(value);
                     callback(new DriverEntityCommandResult(false, null));
                 },

@@ -11,10 +11,8 @@ namespace EvvoNia.HomeManager.CrestronDriver
         public static void Register(Action<string, PropertyInstance> addProperty, Func<Strings> strings)
         {
             var metadata = new DriverEntityPropertyMetadata(false, true, false);
-            foreach (var id in Strings.LabelIds)
+            foreach (var labelId in Strings.LabelIds)
             {
-                // Per-iteration copy, so each getter keeps its own id.
-                var labelId = id;
                 var definition = DriverEntityPropertyDefinition.Create(
                     DriverEntityValueType.String, DriverEntityValueType.None, null,
                     default(DriverEntityLocalizedString), null, null, null, null, null, null);
