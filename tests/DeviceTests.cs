@@ -53,11 +53,11 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitValue("hm1", "onlineIndicator:isOnline", "false");
             hub.Broadcast("#ID=1,STATUS=ON");
             driver.WaitValue("hm1", "onlineIndicator:isOnline", "true");
-            Assert.Equal("true", driver.Value("hm1", "isOn"));
+            driver.WaitValue("hm1", "isOn", "true");
 
             hub.Broadcast("#ID=1,NEWNAME=Porch");
             driver.WaitValue("hm1", "deviceLabel", "Porch");
-            Assert.Contains("hm1: {uxCategory: Light, name: Porch", driver.Value("root", "platform:managedDevices"));
+            driver.WaitFor(() => driver.Value("root", "platform:managedDevices").Contains("hm1: {uxCategory: Light, name: Porch"));
 
             hub.Broadcast("#ID=0,REFRESHIDS");
             driver.WaitFor(() => hubLog.Count(l => l.EndsWith("< #ID=ALL,VALOR=LIST")) == 2);
@@ -84,8 +84,8 @@ namespace EvvoNia.HomeManager.Tests
             driver.Run("root", "refreshList");
             driver.WaitValue("root", "devices", "Lendo a lista de dispositivos...");
             driver.WaitFor(() => !driver.Controller.ControllerIds.Contains("hm14"), 10000);
-            Assert.DoesNotContain("hm14", driver.Value("root", "platform:managedDevices"));
-            Assert.Equal("14 dispositivos (1 sem suporte)", driver.Value("root", "devices"));
+            driver.WaitFor(() => !driver.Value("root", "platform:managedDevices").Contains("hm14"));
+            driver.WaitValue("root", "devices", "14 dispositivos (1 sem suporte)");
         }
     }
 }

@@ -132,7 +132,7 @@ namespace EvvoNia.HomeManager.Tests
             hub.Broadcast("#ID=10,STATUS=ON");
             driver.WaitNotice("hm10 motionDetected = raised");
             driver.WaitValue("hm10", "isActive", "true");
-            Assert.Equal("Movimento detectado", driver.Value("hm10", "valueLabel"));
+            driver.WaitValue("hm10", "valueLabel", "Movimento detectado");
             int stopped = Count(driver, "hm10 motionStopped = raised"), timeouts = Count(driver, "hm10 noMotionTimeout = raised");
             hub.Broadcast("#ID=10,STATUS=OFF");
             driver.WaitFor(() => Count(driver, "hm10 motionStopped = raised") == stopped + 1);
@@ -150,11 +150,11 @@ namespace EvvoNia.HomeManager.Tests
             int changed = Count(driver, "hm8 temperatureChanged = raised");
             hub.Broadcast("#ID=8,STATUS=23.4");
             driver.WaitFor(() => Count(driver, "hm8 temperatureChanged = raised") == changed + 1);
-            Assert.Equal("23.4", driver.Value("hm8", "value"));
-            Assert.Equal("23.4 °C", driver.Value("hm8", "valueLabel"));
+            driver.WaitValue("hm8", "value", "23.4");
+            driver.WaitValue("hm8", "valueLabel", "23.4 °C");
             hub.Broadcast("#ID=9,STATUS=75");
             driver.WaitValue("hm9", "valueLabel", "Luminosidade 75%");
-            Assert.Equal("75", driver.Value("hm9", "value"));
+            driver.WaitValue("hm9", "value", "75");
         }
 
         [Fact]
@@ -170,7 +170,7 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitFor(() => Read(log, "#ID=12,VALOR=OPN"));
             driver.WaitNotice("hm12 unlocked = raised");
             driver.WaitValue("hm12", "isLocked", "false");
-            Assert.Equal("Aberta pelo sistema", driver.Value("hm12", "lastAction"));
+            driver.WaitValue("hm12", "lastAction", "Aberta pelo sistema");
             int locked = Count(driver, "hm12 locked = raised");
             driver.Run("hm12", "lock");
             driver.WaitFor(() => Read(log, "#ID=12,VALOR=CLO"));
@@ -181,7 +181,7 @@ namespace EvvoNia.HomeManager.Tests
             hub.Broadcast("#ID=12,STATUS=ALM-X-20");
             driver.WaitNotice("hm12 alarm = raised");
             driver.WaitNotice("hm12 batteryLow = raised");
-            Assert.Equal("Bateria 20% - bateria baixa", driver.Value("hm12", "batteryLabel"));
+            driver.WaitValue("hm12", "batteryLabel", "Bateria 20% - bateria baixa");
             Assert.Equal("true", driver.Value("hm12", "isLocked"));
             // The alarm changed nothing, so the same locked status again raises no locked.
             hub.Broadcast("#ID=12,STATUS=CLO-SYS-20");
@@ -211,9 +211,9 @@ namespace EvvoNia.HomeManager.Tests
             driver.WaitFor(() => Read(log, "#ID=14,VALOR=X"));
             driver.WaitFor(() => Count(driver, "hm14 becameActive = raised") == 2);
             driver.WaitValue("hm14", "tileStatus", "Ativo");
-            Assert.Equal("true", driver.Value("hm14", "isActive"));
+            driver.WaitValue("hm14", "isActive", "true");
             driver.WaitFor(() => Count(driver, "hm14 becameInactive = raised") == 2);
-            Assert.Equal("Inativo", driver.Value("hm14", "tileStatus"));
+            driver.WaitValue("hm14", "tileStatus", "Inativo");
         }
 
         [Fact]
